@@ -88,7 +88,7 @@ namespace AppServer
                 return Comando(sql, valores).ExecuteNonQuery();
         }
 
-        /// <summary>The values bind in order to the ? marks; a lone "" is no value.</summary>
+        /// <summary>The values bind in order to the ? marks.</summary>
         static SqliteCommand Comando(string sql, object[] valores)
         {
             if (bd == null)
@@ -97,7 +97,7 @@ namespace AppServer
                 bd.Open();
             }
             var cmd = new SqliteCommand(sql, bd);
-            if (valores != null && !(valores.Length == 1 && "".Equals(valores[0])))
+            if (valores != null)
                 foreach (var valor in valores)
                     cmd.Parameters.Add(new SqliteParameter { Value = valor });
             return cmd;
@@ -153,7 +153,8 @@ namespace AppServer
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object[] Params, ref object OwnerData)
         {
             string tabla = Tabla("AS_GetRecords", ProviderName);
-            var filas = Leer(CommandText != "" ? CommandText : "SELECT * FROM " + tabla, Params, Count);
+            // A lone "" is no parameter.
+            var filas = Leer(CommandText != "" ? CommandText : "SELECT * FROM " + tabla, Params.Length == 1 && "".Equals(Params[0]) ? null : Params, Count);
             RecsOut = filas.Count;
             return filas.ToArray<object>();
         }
