@@ -17,8 +17,8 @@ namespace AppServer
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class KEdOmetaWCF : IKEdOmetaWCF
     {
-        public static string Usuario;
-        public static string Clave;
+        static string Usuario;
+        static string Clave;
         static int sesiones;
         static SqliteConnection bd;
         static readonly object bloqueo = new object();
