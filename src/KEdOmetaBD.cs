@@ -53,15 +53,15 @@ namespace KEdOmetaBD
 
         /// <summary>
         /// Rebuilds the channel and logs in again with the stored data. ProgramLogin returns 0 on a
-        /// communication or timeout failure, so only a server result of 1 stops the retry here; a
-        /// failed relogin otherwise falls through to the retried call.
+        /// communication or timeout failure, with the integer 0 as its data, so that stops the
+        /// retry here as a server result of 1 does.
         /// </summary>
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
             // Writes into the same g_ fields that ProgramLogin fills, so g_data_out and g_Txterror
             // always hold the most recent login result.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
@@ -78,9 +78,11 @@ namespace KEdOmetaBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call replaces the channel without closing the previous one. The service
-            // contract requires a session, so server-side state from an earlier login does not
-            // carry over to the new channel.
+            // Each call aborts the previous channel and replaces it. The service contract requires
+            // a session, so server-side state from an earlier login does not carry over to the new
+            // channel.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IKEdOmetaWCF>(valueA,valueB).Channel;
         }
 
@@ -91,7 +93,7 @@ namespace KEdOmetaBD
 
         /// <summary>
         /// A faulted channel cannot be closed gracefully, so it is aborted; Close on a faulted
-        /// channel would throw.
+        /// channel would throw. So is a channel whose Close fails on a lost connection.
         /// </summary>
         public void Dispose()
         {
@@ -103,7 +105,18 @@ namespace KEdOmetaBD
                     channel.Abort();
                     return;
                 }
-                channel.Close();
+                try
+                {
+                    channel.Close();
+                }
+                catch (CommunicationException)
+                {
+                    channel.Abort();
+                }
+                catch (TimeoutException)
+                {
+                    channel.Abort();
+                }
             }
         }
 
@@ -122,25 +135,20 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ex)
             {
                 // InicializaServer reuses the address values and login payload saved by the last
                 // Set_Appserver and ProgramLogin calls, so both must have run on this instance
-                // before a retry can succeed. The retry is a single attempt; if it fails too, that
-                // exception leaves this catch block unwrapped.
+                // before the session comes back; if it fails, that exception leaves this catch
+                // block unwrapped. The delta is not sent again, because the server may have
+                // applied it before the reply was lost; the client applies its changes anew.
                 InicializaServer();
-                var r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (r == null)
-                    return DBNull.Value;
-                return r;
+                throw new COMException(ex.GetType().FullName + Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException te)
             {
                 InicializaServer();
-                var r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (r == null)
-                    return DBNull.Value;
-                return r;
+                throw new COMException(te.GetType().FullName + Message);
             }
             catch (Exception ex)
             {

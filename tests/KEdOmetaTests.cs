@@ -61,6 +61,17 @@ namespace KEdOmetaBD.Tests
             host = AppServer.KEdOmetaWCF.Abrir(int.Parse(puerto), "admin", "clave");
         }
 
+        /// <summary>The stand-in, but the connection drops once AS_ApplyUpdates has applied the delta.</summary>
+        public class CorteTrasAplicar : AppServer.KEdOmetaWCF, ServiceReference.IKEdOmetaWCF
+        {
+            public new object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
+            {
+                var r = base.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                OperationContext.Current.Channel.Abort();
+                return r;
+            }
+        }
+
         [Fact]
         public void ProgramLogin_AceptaLaClaveYRechazaOtra()
         {
@@ -187,6 +198,16 @@ namespace KEdOmetaBD.Tests
             var r = (object[])k.AS_ApplyUpdates("upd1", new object[] { new object[] { 1, "otra vez" }, new object[] { 2, "dos" } }, -1, out errores, ref owner);
             Assert.Equal(1, errores);
             Assert.Contains("UNIQUE", (string)r[0]);
+            host.Close();
+            host = new ServiceHost(typeof(CorteTrasAplicar));
+            KactusDiscovery.TiposConocidos.Aplicar(host.AddServiceEndpoint(typeof(ServiceReference.IKEdOmetaWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + puerto + "/KEdOmetaWCF"));
+            host.Open();
+            k = Conectar();
+            Assert.Throws<COMException>(() => k.AS_ApplyUpdates("upd1", new object[] { new object[] { null, "nueva" } }, -1, out errores, ref owner));
+            object datos;
+            string error;
+            k.EjecutarSQL(new object[] { "SELECT COUNT(*) FROM upd1 WHERE nombre = 'nueva'" }, out datos, out error);
+            Assert.Equal(1L, ((object[])((object[])datos)[0])[0]);
         }
 
         [Fact]
