@@ -199,9 +199,7 @@ namespace KEdOmetaBD.Tests
             Assert.Equal(1, errores);
             Assert.Contains("UNIQUE", (string)r[0]);
             host.Close();
-            host = new ServiceHost(typeof(CorteTrasAplicar));
-            KactusDiscovery.TiposConocidos.Aplicar(host.AddServiceEndpoint(typeof(ServiceReference.IKEdOmetaWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:" + puerto + "/KEdOmetaWCF"));
-            host.Open();
+            host = AppServer.KEdOmetaWCF.Abrir(int.Parse(puerto), "admin", "clave", typeof(CorteTrasAplicar));
             k = Conectar();
             Assert.Throws<COMException>(() => k.AS_ApplyUpdates("upd1", new object[] { new object[] { null, "nueva" } }, -1, out errores, ref owner));
             object datos;

@@ -29,13 +29,14 @@ namespace AppServer
 
         /// <summary>
         /// Opens a host of the service at net.tcp://127.0.0.1:puerto/KEdOmetaWCF, the address
-        /// ServiceWrapper builds, accepting only the given user and password.
+        /// ServiceWrapper builds, accepting only the given user and password; servicio, when given,
+        /// is a subclass of this one to host instead.
         /// </summary>
-        public static ServiceHost Abrir(int puerto, string usuario, string clave)
+        public static ServiceHost Abrir(int puerto, string usuario, string clave, Type servicio = null)
         {
             Usuario = usuario;
             Clave = clave;
-            var host = new ServiceHost(typeof(KEdOmetaWCF));
+            var host = new ServiceHost(servicio ?? typeof(KEdOmetaWCF));
             TiposConocidos.Aplicar(host.AddServiceEndpoint(typeof(IKEdOmetaWCF), new NetTcpBinding(SecurityMode.None),
                 "net.tcp://127.0.0.1:" + puerto + "/KEdOmetaWCF"));
             host.Open();
