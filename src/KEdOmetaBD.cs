@@ -336,7 +336,6 @@ namespace KEdOmetaBD
                 // AS_Execute never reconnects, not even on a communication error, so a lost
                 // session needs a new Set_Appserver and ProgramLogin from the client.
                 com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
-                return;
             }
             catch (FaultException fe)
             {
@@ -363,9 +362,8 @@ namespace KEdOmetaBD
                 // The input is kept before the cast, so a later relogin sends exactly what the
                 // client sent, even when this call fails.
                 g_data_in = p_data_in;
-                var arr = (object[])p_data_in;
                 object[] arr2;
-                int r = com.ProgramLogin(arr, out arr2, out p_txtError);
+                int r = com.ProgramLogin((object[])p_data_in, out arr2, out p_txtError);
                 p_data_out = arr2;
                 return r;
             }
@@ -438,8 +436,7 @@ namespace KEdOmetaBD
         {
             try
             {
-                DateTime r = com.BuscarFechaServidor();
-                return r;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException fe)
             {
@@ -465,7 +462,6 @@ namespace KEdOmetaBD
             try
             {
                 com.ActualizarSalidas(pStCodProg);
-                return;
             }
             catch (FaultException fe)
             {
@@ -491,9 +487,8 @@ namespace KEdOmetaBD
             {
                 // A pArrPrograma that is not an object[] fails at this cast and surfaces as an
                 // InvalidCastException wrapped with its type name.
-                object[] arrPrograma = (object[])pArrPrograma;
                 object[] arr;
-                com.BuscarPathProgramaArreglo(arrPrograma, pStParams, pStTipUsua, pStCodUsua, out arr);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arr);
                 pDataOUT = arr;
             }
             catch (FaultException fe)
@@ -518,9 +513,7 @@ namespace KEdOmetaBD
         {
             try
             {
-                object[] arr = (object[])pDataIN;
-                var r = com.GenerarRMT(arr);
-                return r;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -544,8 +537,7 @@ namespace KEdOmetaBD
         {
             try
             {
-                object[] arr = (object[])pDataIN;
-                com.AsignaEmpresa(arr);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -568,15 +560,14 @@ namespace KEdOmetaBD
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
             object[] arr;
-            int a;
             try
             {
                 arr = (object[])pDataIN;
                 // arr is used for both input and output; the retry blocks below cast pDataIN again
                 // instead of using it, because it may hold a partial reply.
-                a = com.EjecutarSQL(arr, out arr, out pStError);
+                var r = com.EjecutarSQL(arr, out arr, out pStError);
                 pDataOUT = arr;
-                return a;
+                return r;
             }
             catch (FaultException fe)
             {
