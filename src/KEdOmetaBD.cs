@@ -190,7 +190,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 // arrParams is sent again on the retry as it stood after the failed call, and a
                 // by-ref argument may already have been changed by then.
@@ -199,7 +199,7 @@ namespace KEdOmetaBD
                 Params = "";
                 return r;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 var r = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
@@ -236,7 +236,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, arrdata);
@@ -264,7 +264,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -289,7 +289,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -314,7 +314,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -573,7 +573,7 @@ namespace KEdOmetaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 arr = (object[])pDataIN;
@@ -582,7 +582,7 @@ namespace KEdOmetaBD
                 pDataOUT = arr2;
                 return r;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 arr = (object[])pDataIN;
