@@ -168,10 +168,9 @@ namespace KEdOmetaBD
 
             object[] arrParams;
 
-            // Params was already changed from DBNull to "" above, so the DBNull test never matters
-            // here; any non-array value, including "", is wrapped as a one-element array because
-            // the service contract takes object[].
-            if (Params is object[] && !(Params is DBNull))
+            // Any non-array value, including the "" that stands for DBNull, is wrapped as a
+            // one-element array because the service contract takes object[].
+            if (Params is object[])
                 arrParams = (object[])Params;
             else
             {
