@@ -54,11 +54,11 @@ namespace KEdOmetaBD.Tests
             return k;
         }
 
-        /// <summary>Closes the stand-in's host and opens another on the same port.</summary>
-        void ReiniciarServidor()
+        /// <summary>Closes the stand-in's host and opens another on the same port, of servicio when given.</summary>
+        void ReiniciarServidor(Type servicio = null)
         {
             host.Close();
-            host = AppServer.KEdOmetaWCF.Abrir(int.Parse(puerto), "admin", "clave");
+            host = AppServer.KEdOmetaWCF.Abrir(int.Parse(puerto), "admin", "clave", servicio);
         }
 
         /// <summary>The stand-in, but the connection drops once AS_ApplyUpdates has applied the delta.</summary>
@@ -198,8 +198,7 @@ namespace KEdOmetaBD.Tests
             var r = (object[])k.AS_ApplyUpdates("upd1", new object[] { new object[] { 1, "otra vez" }, new object[] { 2, "dos" } }, -1, out errores, ref owner);
             Assert.Equal(1, errores);
             Assert.Contains("UNIQUE", (string)r[0]);
-            host.Close();
-            host = AppServer.KEdOmetaWCF.Abrir(int.Parse(puerto), "admin", "clave", typeof(CorteTrasAplicar));
+            ReiniciarServidor(typeof(CorteTrasAplicar));
             k = Conectar();
             Assert.Throws<COMException>(() => k.AS_ApplyUpdates("upd1", new object[] { new object[] { null, "nueva" } }, -1, out errores, ref owner));
             object datos;
